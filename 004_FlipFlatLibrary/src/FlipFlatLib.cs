@@ -652,6 +652,8 @@ namespace FlipFlatLibrary
                         break;
                     case "H":
                         break;
+                    case "R":
+                        break;
                     case "V":
                         // The raw three-digit status is stored here and dotted by FwVersion, so
                         // "123" is read back as "1.2.3".
