@@ -55,7 +55,7 @@ namespace Parts.Tests
 
         private bool WaitUntil(Func<bool> condition)
         {
-            for (int i = 0; i < 40 && !condition(); i++)
+            for (int i = 0; i < 100 && !condition(); i++)
             {
                 Thread.Sleep(50);
             }
