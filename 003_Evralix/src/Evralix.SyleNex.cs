@@ -469,7 +469,7 @@ namespace Evralix
 				if (testPatternMode)
 				{
 					// Test-pattern geometry is fixed and does not use the public geometry fields.
-					p_rawWidth = 540;
+					p_rawWidth = rawWidth = 540;
 					p_rawHeightEven = 253;
 					p_rawHeightOdd = 252;
 					p_rawHeight = p_rawHeightEven + p_rawHeightOdd;
@@ -720,7 +720,7 @@ namespace Evralix
 			}
 
 			// Check for long exposure mode?
-			if (ReadoutMode == EvralixReadoutMode.LongExposure)
+			if (ReadoutMode == EvralixReadoutMode.SingleExposure)
 			{
 				// Double default timeouts
 				timeoutRequest *= 2;
