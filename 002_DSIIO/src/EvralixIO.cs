@@ -270,7 +270,7 @@ namespace DSIIO
                     // With the default limit of 0.9, exposures below 9000 use fast readout.
                     if ((double)iExposure < ExpLimReadoutSpeed * 10000)
                     {
-                        evralix.ReadoutSpeed = EvralixReadoutSpeed.Fast;
+                        evralix.ReadoutSpeed = EvralixReadoutSpeed.High;
                         evralix.NormalModeReadoutDelay = (ushort)fastReadoutDelay;
                     }
                     else
@@ -284,20 +284,20 @@ namespace DSIIO
                 // interlaced.
                 if ((double)iExposure > ExpLimReadoutMode * 10000 | deinterlace)
                 {
-                    evralix.ReadoutMode = EvralixReadoutMode.Interlaced;
+                    evralix.ReadoutMode = EvralixReadoutMode.SingleExposure;
                 }
                 else
                 {
-                    evralix.ReadoutMode = EvralixReadoutMode.NonInterlaced;
+                    evralix.ReadoutMode = EvralixReadoutMode.DualExposure;
                 }
 
                 if ((double)iExposure < ExpLimReadoutSpeed * 10000)
                 {
-                    evralix.VddMode = EvralixVddMode.Long;
+                    evralix.VddMode = EvralixVddMode.AlwaysOn;
                 }
                 else
                 {
-                    evralix.VddMode = EvralixVddMode.Normal;
+                    evralix.VddMode = EvralixVddMode.Automatic;
                 }
 
                 // Gain 0..100 scales to 0..63. For example, 50 gives 31.5, stored as 31.
@@ -310,14 +310,14 @@ namespace DSIIO
                     offsetTest = (offsetTest * -1) + 256;
                 }
                 evralix.Offset = (uint)(offsetTest);
-                evralix.FlushMode = EvralixFlushMode.NoFlush;
+                evralix.FlushMode = EvralixFlushMode.Never;
 
                 // The device fills rawWidth and the image offsets directly into the caller's out
                 // parameters.
                 evralix.GetImage(out buf1, out buf2, out rawWidth, out lpWidth, out lpHeight, out lpRowSpacing, out lpPixelSpacing, out lpExtra1, out lpExtra2, out imgOffsetX, out imgOffsetY);
 
-                lpBuf2 = (Int32)buf2;
-                lpBuf1 = (Int32)buf1;
+                lpBuf2 = checked((Int32)buf2);
+                lpBuf1 = checked((Int32)buf1);
             }
             catch (Exception ex)
             {

@@ -1,0 +1,155 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using DSIIO;
+using Win32;
+using Xunit;
+
+namespace Parts.Tests
+{
+    public class EvralixIOTests
+    {
+        private const string Cameras = "ICX429ALL,Guider,high;ICX285AL,Imager,high;ICX254AL,Planet,high;-;ICX42,Short;ICX404AK,Old,full";
+
+        private readonly EvralixIO camera = new EvralixIO();
+
+        public EvralixIOTests()
+        {
+            SimulatedCamera.Load(Cameras);
+        }
+
+        private SimulatedCamera Open(int id, int expectedGeneration)
+        {
+            Assert.True(camera.Open(id, false, out int generation));
+            Assert.Equal(expectedGeneration, generation);
+            return SimulatedCamera.Attached[id];
+        }
+
+        private int[] TakeImage(int exposure, int gain, int offset, bool deinterlace = false)
+        {
+            Assert.True(camera.TakeImage(exposure, out int buf1, out int buf2, out int rawWidth, out int imgOffsetX, out int imgOffsetY, false, gain, offset, deinterlace));
+            return new[] { buf1, buf2, rawWidth, imgOffsetX, imgOffsetY };
+        }
+
+        [Fact]
+        public void GetCountCountsTheAttachedCameras()
+        {
+            Assert.Equal(6, camera.GetCount());
+            SimulatedCamera.Load("");
+            Assert.Equal(0, camera.GetCount());
+        }
+
+        [Fact]
+        public void OpenSetsGenerationOneGeometryForIcx429()
+        {
+            var device = Open(0, 1);
+            Assert.Equal(299u, device.Settings[72]);
+            Assert.Equal(298u, device.Settings[70]);
+            Assert.Equal(21.5, camera.GetTemp());
+            Assert.Equal("Guider", camera.GetDeviceName());
+        }
+
+        [Fact]
+        public void OpenSetsGenerationTwoGeometryForIcx285()
+        {
+            var device = Open(1, 2);
+            Assert.Equal(0u, device.Settings[72]);
+            Assert.Equal(1050u, device.Settings[70]);
+            device.Temperature = -5;
+            Assert.Equal(-5, camera.GetTemp());
+        }
+
+        [Theory]
+        [InlineData(2)]
+        [InlineData(3)]
+        public void OtherSensorsAndBlankEepromGetTheIcx404Settings(int id)
+        {
+            Open(id, 0);
+            Assert.Equal(float.MaxValue, camera.GetTemp());
+            Assert.Equal(new[] { 0, 0, 768, 23, 13 }, TakeImage(10, 0, 1));
+        }
+
+        [Theory]
+        [InlineData(4)]
+        [InlineData(6)]
+        public void OpenFailsForShortSensorNameOrMissingId(int id)
+        {
+            Assert.False(camera.Open(id, false, out int generation));
+            Assert.Equal(0, generation);
+        }
+
+        [Fact]
+        public void DeviceNameIsNoneWhenBlankAndBadNameWhenUnreadable()
+        {
+            Open(0, 1).Eeprom[28] = 40;
+            Assert.Equal("Bad Name", camera.GetDeviceName());
+            Open(3, 0);
+            Assert.Equal("None", camera.GetDeviceName());
+        }
+
+        [Fact]
+        public void ShortExposureAtHighSpeedUsesFastDualReadoutWithVddOn()
+        {
+            var device = Open(0, 1);
+            // The buffer addresses do not fit in Int32 in a 64-bit process, so they come back 0.
+            Assert.Equal(new[] { 0, 0, 1024, 30, 13 }, TakeImage(100, 50, 1));
+            Assert.Equal(1000u, device.Settings[54]);
+            Assert.Equal(1u, device.Settings[64]);
+            Assert.Equal(3u, device.Settings[68]);
+            Assert.Equal(0u, device.Settings[66]);
+            Assert.Equal(1u, device.Settings[58]);
+            Assert.Equal(31u, device.Settings[50]);
+            Assert.Equal(255u, device.Settings[52]);
+            Assert.Equal(2u, device.Settings[60]);
+        }
+
+        [Fact]
+        public void DeinterlaceSelectsSingleExposureOnGenerationOneOnly()
+        {
+            var first = Open(0, 1);
+            TakeImage(10, 0, 1, true);
+            Assert.Equal(1u, first.Settings[66]);
+
+            var second = Open(1, 2);
+            Assert.Equal(new[] { 0, 0, 1536, 40, 10 }, TakeImage(10, 0, 1, true));
+            Assert.Equal(0u, second.Settings[66]);
+        }
+
+        [Fact]
+        public void FullSpeedUsesNormalReadoutAndFoldsNegativeOffset()
+        {
+            var device = Open(5, 0);
+            Assert.Equal(new[] { 0, 0, 544, 23, 13 }, TakeImage(10, 100, 0));
+            Assert.Equal(0u, device.Settings[64]);
+            Assert.Equal(20u, device.Settings[68]);
+            Assert.Equal(63u, device.Settings[50]);
+            Assert.Equal(511u, device.Settings[52]);
+        }
+
+        [Fact]
+        public void AbortEndsALongExposureWhichIsReadSlowAndSingle()
+        {
+            var device = Open(0, 1);
+            var output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Task<int[]> image = Task.Run(() => TakeImage(10000, 0, 1));
+                Thread.Sleep(300);
+                Assert.True(camera.Abort());
+                Assert.True(image.Wait(TimeSpan.FromSeconds(5)));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("Exposure was aborted", output.ToString());
+            Assert.Equal(0u, device.Settings[64]);
+            Assert.Equal(7u, device.Settings[68]);
+            Assert.Equal(1u, device.Settings[66]);
+            Assert.Equal(0u, device.Settings[58]);
+        }
+    }
+}
