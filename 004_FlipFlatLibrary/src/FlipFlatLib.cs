@@ -392,6 +392,7 @@ namespace FlipFlatLibrary
             // earlier command cannot satisfy this one.
             rxdDataTimer.Enabled = false;
             rxdString = string.Empty;
+            rxdDataFlag = false;
 
             bool retstat = false;
             try

@@ -160,6 +160,7 @@ namespace Parts.Tests
             {
                 device.Signal("CONT");
             }
+            // The late replies to the unanswered commands must not hold up the ones after them.
             Assert.True(WaitUntil(() => flipFlat.Ping()));
         }
 
