@@ -36,26 +36,29 @@ internal partial class Module1
     [FixedAddressValueType]
     internal static g ModuleRoot;
 
+    // The exit list pointers are void*: Mono cannot load a field typed as a pointer to function pointers.
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* __onexitbegin_app_domain;
+    internal unsafe static void* __onexitbegin_app_domain;
 
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* __onexitend_app_domain;
+    internal unsafe static void* __onexitend_app_domain;
 
+    [DllImport("FlipFlatFW")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int InternalDllMain(HINSTANCE__* instance, uint reason, void* reserved);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int AfxIsModuleDll();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern HINSTANCE__* AfxGetInstanceHandleHelper();
 
+    [DllImport("FlipFlatFW")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int RawDllMain(HINSTANCE__* instance, uint reason, void* reserved);
@@ -64,7 +67,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* _getFiberPtrId();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void _amsg_exit(int errorCode);
@@ -73,401 +76,401 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public static extern void __security_init_cookie();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void Sleep(uint milliseconds);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void ThrowModuleLoadException(string errorMessage, Exception innerException);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void ThrowModuleLoadException(string errorMessage);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void AbortModuleInitialization();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void RegisterModuleUninitializer(EventHandler handler);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void _cexit();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void terminate();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* _encode_pointer(void* pointer);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* _decode_pointer(void* pointer);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* _encoded_null();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* exceptionPointers);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe static extern bool StringIsEmpty(ATL.y* str);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern ATL.u* ConstructString(ATL.u* str, ATL.y* source);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern ATL.u* ConstructString(ATL.u* str, sbyte* source);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int StringInsert(ATL.u* str, int index, sbyte* text);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int StringFind(ATL.u* str, sbyte* text, int start);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int StringCompare(ATL.u* str, sbyte* text);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern ATL.u* ConstructEmptyString(ATL.u* str);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern ATL.u* StringLeft(ATL.u* str, ATL.u* result, int count);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern ATL.u* StringRight(ATL.u* str, ATL.u* result, int count);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int LoadSysPolicies(CWinApp* app);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern HINSTANCE__* LoadAppLangResourceDLL(CWinApp* app);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void WinHelpInternal(CWinApp* app, uint data, uint command);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void HtmlHelp(CWinApp* app, uint data, uint command);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void WinHelp(CWinApp* app, uint data, uint command);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int OnDDECommand(CWinApp* app, sbyte* command);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void DoWaitCursor(CWinApp* app, int code);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int DoMessageBox(CWinApp* app, sbyte* prompt, uint type, uint promptId);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int SaveAllModified(CWinApp* app);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int InitApplication(CWinApp* app);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void AddToRecentFileList(CWinApp* app, sbyte* pathName);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern CDocument* OpenDocumentFile(CWinApp* app, sbyte* fileName);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int ReopenPreviousFilesAtRestart(CWinApp* app);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int RestoreAutosavedFilesAtRestart(CWinApp* app);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void ShutdownRestartSupport(CWinApp* app);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void Delete(CWinThread* thread);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern CWnd* GetMainWnd(CWinThread* thread);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int ProcessMessageFilter(CWinThread* thread, int code, tagMSG* message);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int ProcessWndProcException(CWinApp* app, CException* exception, tagMSG* message);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int ExitInstance(CWinApp* app);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int IsIdleMessage(CWinThread* thread, tagMSG* message);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int OnIdle(CWinApp* app, int count);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int PumpMessage(CWinThread* thread);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int PreTranslateMessage(CWinThread* thread, tagMSG* message);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int Run(CWinApp* app);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern IConnectionPoint* GetConnectionHook(CCmdTarget* target, _GUID* iid);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int GetExtraConnectionPoints(CCmdTarget* target, CPtrArray* connections);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern IUnknown* GetInterfaceHook(CCmdTarget* target, void* iid);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int OnCreateAggregates(CCmdTarget* target);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern AFX_EVENTSINKMAP* GetEventSinkMap(CCmdTarget* target);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern AFX_INTERFACEMAP* GetInterfaceMap(CCmdTarget* target);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern AFX_CONNECTIONMAP* GetConnectionMap(CCmdTarget* target);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern AFX_DISPMAP* GetDispatchMap(CCmdTarget* target);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern AFX_OLECMDMAP* GetCommandMap(CCmdTarget* target);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int GetTypeLib(CCmdTarget* target, uint localeId, ITypeLib** typeLib);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern CTypeLibCache* GetTypeLibCache(CCmdTarget* target);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern uint GetTypeInfoCount(CCmdTarget* target);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int GetDispatchIID(CCmdTarget* target, _GUID* iid);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int IsInvokeAllowed(CCmdTarget* target, int dispatchId);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void OnFinalRelease(CCmdTarget* target);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int OnCmdMsg(CCmdTarget* target, uint id, int code, void* extra, AFX_CMDHANDLERINFO* handlerInfo);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern CRuntimeClass* GetRuntimeClass(CWinApp* app);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int StringGetLength(ATL.y* str);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe static extern bool PersistorWriteString(CPersistor* persistor, sbyte* key, sbyte* value);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern ATL.u* CopyString(ATL.u* str, ATL.u* source);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern ATL.u* AssignString(ATL.u* str, sbyte* text);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe static extern bool PersistorReadString(CPersistor* persistor, sbyte* key, ATL.u* value, sbyte* defaultValue);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe static extern bool PersistorSave(CPersistor* persistor);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void DestroyPersistor(CPersistor* persistor);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern CPersistor* ConstructPersistor(CPersistor* persistor, sbyte* name, HINSTANCE__* instance, sbyte* section);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern uint GetTickCount();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int AfxMessageBox(sbyte* text, uint type, uint helpId);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void __CxxUnregisterExceptionObject(void* exceptionObject, int rethrow);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int __CxxQueryExceptionSize();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int __CxxDetectRethrow(void* exceptionPointers);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int __CxxRegisterExceptionObject(void* exceptionPointers, void* storage);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int __CxxExceptionFilter(void* exceptionPointers, void* type, int adjectives, void* buildCatchObject);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int AfxDeactivateActCtx(uint flags, uint cookie);
@@ -476,22 +479,22 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern AFX_MODULE_STATE* AfxGetStaticModuleState();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern AFX_MAINTAIN_STATE2* ConstructMaintainState(AFX_MAINTAIN_STATE2* state, AFX_MODULE_STATE* moduleState);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern sbyte* StringGetText(ATL.y* str);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void DestroyString(ATL.u* str);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern ATL.u* StringTrim(ATL.u* str);
@@ -501,47 +504,47 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe static extern bool MakeCopyrightMessage(sbyte* buffer, sbyte* product, sbyte* version, sbyte* holder);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int strcpy_s(sbyte* destination, uint size, sbyte* source);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void delete(void* pointer);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* @new(uint size);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int InitInstance(CWinApp* app);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void SetRegistryKey(CWinApp* app, uint registryKeyId);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void DeleteArray(void* pointer);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void DestroyWinApp(CWinApp* app);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern CWinApp* ConstructWinApp(CWinApp* app, sbyte* appName);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("FlipFlatFW", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern AFX_MSGMAP* GetThisMessageMap();
@@ -942,7 +945,7 @@ internal partial class Module1
         int result = 0;
         if (AllocGlobalLock())
         {
-            IntPtr intPtr = Marshal.AllocHGlobal(128);
+            IntPtr intPtr = Marshal.AllocHGlobal(32 * IntPtr.Size);
             // The start pointer is stored encoded; readers must decode it before use.
             cc = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
             cd = cc;
@@ -953,14 +956,14 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Per-app-domain version of _initatexit_m with the same 128-byte, 32-entry list.
+    /// Per-app-domain version of _initatexit_m with the same 32-entry list.
     /// </summary>
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_app_domain()
     {
         if (AllocGlobalLock())
         {
-            IntPtr intPtr = Marshal.AllocHGlobal(128);
+            IntPtr intPtr = Marshal.AllocHGlobal(32 * IntPtr.Size);
             __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
