@@ -13,14 +13,20 @@ namespace Parts.Tests
     {
         public const string Port = "COM97";
         public readonly Process Device;
+        private readonly string port;
 
-        public FlipFlatDeviceFixture()
+        public FlipFlatDeviceFixture() : this(Port)
         {
+        }
+
+        internal FlipFlatDeviceFixture(string port)
+        {
+            this.port = port;
             // The library waits on the caller's thread for a reply raised on the thread pool within
             // 50 ms; the test runner's own pool threads must not delay it.
             ThreadPool.SetMinThreads(16, 16);
             string dll = typeof(FlipFlatDevice.Program).Assembly.Location;
-            Device = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {Port}") { RedirectStandardOutput = true });
+            Device = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port}") { RedirectStandardOutput = true });
             Device.StandardOutput.ReadLine();
         }
 
@@ -33,18 +39,16 @@ namespace Parts.Tests
         {
             Device.Kill();
             Device.WaitForExit();
-            File.Delete(Port);
+            File.Delete(port);
         }
     }
 
     public class FlipFlatLibTests : IClassFixture<FlipFlatDeviceFixture>, IDisposable
     {
-        private readonly FlipFlatDeviceFixture device;
         private readonly FlipFlatLib flipFlat = new FlipFlatLib();
 
         public FlipFlatLibTests(FlipFlatDeviceFixture device)
         {
-            this.device = device;
             Assert.True(flipFlat.ConnectOnPort(FlipFlatDeviceFixture.Port));
         }
 
@@ -148,20 +152,23 @@ namespace Parts.Tests
         }
 
         [Fact]
-        public void NoReplyWithinTheWaitGivesFalse()
+        public void NoReplyWithinTheWaitGivesFalseAndALateReplyAnswersNothing()
         {
+            // A device of its own, stopped and continued with signals
+            using var device = new FlipFlatDeviceFixture("COM96");
+            var flipFlat = new FlipFlatLib();
+            Assert.True(flipFlat.ConnectOnPort("COM96"));
             device.Signal("STOP");
-            try
-            {
-                Assert.False(flipFlat.Ping());
-                Assert.False(flipFlat.TurnLightOn());
-            }
-            finally
-            {
-                device.Signal("CONT");
-            }
-            // The late replies to the unanswered commands must not hold up the ones after them.
-            Assert.True(WaitUntil(() => flipFlat.Ping()));
+            Assert.False(flipFlat.Ping());
+            Assert.False(flipFlat.TurnLightOn());
+            device.Signal("CONT");
+            // The late replies arrive now; they must not answer, or hold up, the next command.
+            Thread.Sleep(500);
+            Assert.True(flipFlat.Ping());
+            flipFlat.Disconnect();
+
+            device.Signal("STOP");
+            Assert.False(new FlipFlatLib().ConnectOnPort("COM96"));
         }
 
         [Fact]
