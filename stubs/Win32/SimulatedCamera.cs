@@ -28,6 +28,7 @@ namespace Win32
 		// Settings by their get command; each set command is the get command plus one
 		public readonly Dictionary<int, uint> Settings = new Dictionary<int, uint> { { 56, 1 }, { 70, 252 }, { 72, 253 } };
 		public uint VidPid = 0x12340001;
+		public byte FirmwareVersion = 1;
 		public double Temperature = 21.5;
 		public bool PowerSupply;
 		public bool CcdVdd;
@@ -215,7 +216,7 @@ namespace Win32
 					imageReady = now + TimeSpan.FromMilliseconds(testPattern ? 0 : Settings.GetValueOrDefault(54) / 10.0);
 					break;
 				case 20:	// Version: family, model, firmware version, revision
-					result = 0x0A | 0x01 << 8 | 1 << 16 | 3u << 24;
+					result = 0x0A | 0x01 << 8 | (uint)FirmwareVersion << 16 | 3u << 24;
 					break;
 				case 21:	// Status: bus speed, debug flag
 					result = BusSpeed;

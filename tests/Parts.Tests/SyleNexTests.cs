@@ -62,8 +62,14 @@ namespace Parts.Tests
         }
 
         [Fact]
-        public void OpenOfAMissingDeviceFails()
+        public void OpenRefusesAnUnsupportedFirmwareOrAMissingDeviceAndCloses()
         {
+            camera.Close();
+            device.FirmwareVersion = 2;
+            var error = Assert.Throws<SyleNexException>(() => camera.Open());
+            Assert.Equal("Device is not supported: Unsupported imager version (10.1.2.3).", error.Message);
+            Assert.False(camera.DriverReady);
+
             Assert.Throws<Win32Exception>(() => new SyleNex(@"\\?\simusb#cam9", false).Open());
         }
 
