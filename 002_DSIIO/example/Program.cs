@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using DSIIO;
 
 // Usage: DSIIOExample [exposure gain offset]
@@ -21,5 +22,14 @@ for (int id = 0; id < count; id++)
     }
     bool taken = camera.TakeImage(exposure, out int buf1, out int buf2, out int rawWidth, out int imgOffsetX, out int imgOffsetY, false, gain, offset, false);
     Console.WriteLine($"  TakeImage {taken}: lpBuf1 {buf1}, lpBuf2 {buf2}, rawWidth {rawWidth}, imgOffsetX {imgOffsetX}, imgOffsetY {imgOffsetY}");
+    foreach (int buf in new[] { buf1, buf2 })
+    {
+        if (buf != 0)
+        {
+            short[] pixels = new short[8];
+            Marshal.Copy((IntPtr)buf, pixels, 0, pixels.Length);
+            Console.WriteLine($"  Pixels at {buf}: {string.Join(" ", Array.ConvertAll(pixels, p => (ushort)p))}");
+        }
+    }
     Console.WriteLine($"  Abort {camera.Abort()}");
 }

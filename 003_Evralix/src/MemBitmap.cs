@@ -7,16 +7,37 @@ namespace Evralix
 	// Unmanaged pixel buffer of a bitmap's size
 	public class MemBitmap
 	{
+		private const int PROT_READ_WRITE = 3;
+		private const int MAP_PRIVATE_ANONYMOUS = 0x22;
+		private const long LIMIT = 0x80000000L;
+
+		[DllImport("libc")]
+		private static extern IntPtr mmap(IntPtr addr, UIntPtr length, int prot, int flags, int fd, long offset);
+
+		[DllImport("libc")]
+		private static extern int munmap(IntPtr addr, UIntPtr length);
+
 		public MemBitmap(int width, int height, PixelFormat format)
 		{
 			// Bits 8 to 15 of a pixel format give its bits per pixel
 			ImageSize = width * height * (((int)format >> 8) & 0xFF) / 8;
-			Pixels = Marshal.AllocHGlobal(ImageSize);
+			// Callers hand the pixel address on as an Int32 (the COM contract), so the pixels
+			// are mapped below 2 GB, where it fits even in a 64-bit process.
+			long step = (ImageSize + 0xFFFFL) & ~0xFFFFL;
+			for (long hint = 0x10000000L; hint + step <= LIMIT; hint += step)
+			{
+				Pixels = mmap((IntPtr)hint, (UIntPtr)(ulong)ImageSize, PROT_READ_WRITE, MAP_PRIVATE_ANONYMOUS, -1, 0);
+				if (Pixels != (IntPtr)(-1) && (long)Pixels + ImageSize <= LIMIT)
+					return;
+				if (Pixels != (IntPtr)(-1))
+					munmap(Pixels, (UIntPtr)(ulong)ImageSize);
+			}
+			throw new OutOfMemoryException();
 		}
 
 		~MemBitmap()
 		{
-			Marshal.FreeHGlobal(Pixels);
+			munmap(Pixels, (UIntPtr)(ulong)ImageSize);
 		}
 
 		public IntPtr Pixels { get; }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using DSIIO;
@@ -26,10 +27,17 @@ namespace Parts.Tests
             return SimulatedCamera.Attached[id];
         }
 
+        // The first pixel read through each handed-back address (0 for none), then the geometry.
+        // The simulated camera makes pixel n = offset + exposure / 10 + (n % 256) * (gain + 1).
         private int[] TakeImage(int exposure, int gain, int offset, bool deinterlace = false)
         {
             Assert.True(camera.TakeImage(exposure, out int buf1, out int buf2, out int rawWidth, out int imgOffsetX, out int imgOffsetY, false, gain, offset, deinterlace));
-            return new[] { buf1, buf2, rawWidth, imgOffsetX, imgOffsetY };
+            return new[] { FirstPixel(buf1), FirstPixel(buf2), rawWidth, imgOffsetX, imgOffsetY };
+        }
+
+        private static int FirstPixel(int address)
+        {
+            return address == 0 ? 0 : (ushort)Marshal.ReadInt16((IntPtr)address);
         }
 
         [Fact]
@@ -67,7 +75,7 @@ namespace Parts.Tests
         {
             Open(id, 0);
             Assert.Equal(float.MaxValue, camera.GetTemp());
-            Assert.Equal(new[] { 0, 0, 768, 23, 13 }, TakeImage(10, 0, 1));
+            Assert.Equal(new[] { 265, 265, 768, 23, 13 }, TakeImage(10, 0, 1));
         }
 
         [Theory]
@@ -92,8 +100,7 @@ namespace Parts.Tests
         public void ShortExposureAtHighSpeedUsesFastDualReadoutWithVddOn()
         {
             var device = Open(0, 1);
-            // The buffer addresses do not fit in Int32 in a 64-bit process, so they come back 0.
-            Assert.Equal(new[] { 0, 0, 1024, 30, 13 }, TakeImage(100, 50, 1));
+            Assert.Equal(new[] { 355, 355, 1024, 30, 13 }, TakeImage(100, 50, 1));
             Assert.Equal(1000u, device.Settings[54]);
             Assert.Equal(1u, device.Settings[64]);
             Assert.Equal(3u, device.Settings[68]);
@@ -112,7 +119,8 @@ namespace Parts.Tests
             Assert.Equal(1u, first.Settings[66]);
 
             var second = Open(1, 2);
-            Assert.Equal(new[] { 0, 0, 1536, 40, 10 }, TakeImage(10, 0, 1, true));
+            // The ICX285 has no even field
+            Assert.Equal(new[] { 0, 265, 1536, 40, 10 }, TakeImage(10, 0, 1, true));
             Assert.Equal(0u, second.Settings[66]);
         }
 
@@ -120,7 +128,8 @@ namespace Parts.Tests
         public void FullSpeedUsesNormalReadoutAndFoldsNegativeOffset()
         {
             var device = Open(5, 0);
-            Assert.Equal(new[] { 0, 0, 544, 23, 13 }, TakeImage(10, 100, 0));
+            // Odd rows follow the 544 x 253 even ones: 511 + 10 + 160 * 64
+            Assert.Equal(new[] { 521, 10761, 544, 23, 13 }, TakeImage(10, 100, 0));
             Assert.Equal(0u, device.Settings[64]);
             Assert.Equal(20u, device.Settings[68]);
             Assert.Equal(63u, device.Settings[50]);
