@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Threading.Tasks;
 using DSIIO;
 using Win32;
@@ -146,9 +145,13 @@ namespace Parts.Tests
             try
             {
                 Task<int[]> image = Task.Run(() => TakeImage(10000, 0, 1));
-                Thread.Sleep(300);
-                Assert.True(camera.Abort());
-                Assert.True(image.Wait(TimeSpan.FromSeconds(5)));
+                // GetImage clears an abort that comes before it starts, so abort until the image ends,
+                // for at most about 5 s of the 10 s exposure.
+                for (int i = 0; i < 50 && !image.Wait(100); i++)
+                {
+                    Assert.True(camera.Abort());
+                }
+                Assert.True(image.IsCompleted);
             }
             finally
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Threading.Tasks;
 using Evralix;
 using Win32;
 using Xunit;
@@ -241,9 +240,15 @@ namespace Parts.Tests
         public void AbortDuringLongExposureGivesExposureAborted()
         {
             var abortable = new List<bool>();
-            camera.NotifyAbortable += (sender, value) => abortable.Add(value);
+            camera.NotifyAbortable += (sender, value) =>
+            {
+                abortable.Add(value);
+                if (value)
+                {
+                    camera.AbortExposure();
+                }
+            };
             camera.ExposureTime = 100000;
-            Task.Run(() => { Thread.Sleep(300); camera.AbortExposure(); });
 
             var error = Assert.Throws<SyleNexException>(() => TakeImage(camera, out _));
             Assert.Equal("Exposure was aborted", error.Message);
