@@ -10,6 +10,7 @@ namespace Evralix
 		private const int PROT_READ_WRITE = 3;
 		private const int MAP_PRIVATE_ANONYMOUS = 0x22;
 		private const long LIMIT = 0x80000000L;
+		private static readonly IntPtr MAP_FAILED = (IntPtr)(-1);
 
 		[DllImport("libc")]
 		private static extern IntPtr mmap(IntPtr addr, UIntPtr length, int prot, int flags, int fd, long offset);
@@ -26,12 +27,18 @@ namespace Evralix
 			long step = (ImageSize + 0xFFFFL) & ~0xFFFFL;
 			for (long hint = 0x10000000L; hint + step <= LIMIT; hint += step)
 			{
-				Pixels = mmap((IntPtr)hint, (UIntPtr)(ulong)ImageSize, PROT_READ_WRITE, MAP_PRIVATE_ANONYMOUS, -1, 0);
-				if (Pixels != (IntPtr)(-1) && (long)Pixels + ImageSize <= LIMIT)
+				IntPtr pixels = mmap((IntPtr)hint, (UIntPtr)(ulong)ImageSize, PROT_READ_WRITE, MAP_PRIVATE_ANONYMOUS, -1, 0);
+				if (pixels == MAP_FAILED)
+					continue;
+				if ((long)pixels + ImageSize <= LIMIT)
+				{
+					Pixels = pixels;
 					return;
-				if (Pixels != (IntPtr)(-1))
-					munmap(Pixels, (UIntPtr)(ulong)ImageSize);
+				}
+				munmap(pixels, (UIntPtr)(ulong)ImageSize);
 			}
+			// Nothing is mapped, so the finalizer must not unmap
+			GC.SuppressFinalize(this);
 			throw new OutOfMemoryException();
 		}
 
