@@ -24,7 +24,7 @@ namespace Evralix
 			ImageSize = width * height * (((int)format >> 8) & 0xFF) / 8;
 			// Callers hand the pixel address on as an Int32 (the COM contract), so the pixels
 			// are mapped below 2 GB, where it fits even in a 64-bit process.
-			long step = (ImageSize + 0xFFFFL) & ~0xFFFFL;
+			long step = (ImageSize & ~0xFFFFL) + 0x10000L;
 			for (long hint = 0x10000000L; hint + step <= LIMIT; hint += step)
 			{
 				IntPtr pixels = mmap((IntPtr)hint, (UIntPtr)(ulong)ImageSize, PROT_READ_WRITE, MAP_PRIVATE_ANONYMOUS, -1, 0);
