@@ -294,13 +294,13 @@ namespace Evralix
 		// Get average framerate since last reset
 		public double GetAverageFramerate()
 		{
-			// Any exception during the calculation yields 0.0.
+			// Any exception during the calculation, or no time counted yet, yields 0.0.
 			try
 			{
 				// 10,000,000 ticks per second. For example, 3 exposures over 15,000,000 ticks give
 				// 2 frames per second.
 				double seconds = (double)rateTotalTime / (double)(10 * 1000 * 1000);
-				return (double)rateExposures / seconds;
+				return (seconds == 0) ? 0.0 : (double)rateExposures / seconds;
 			}
 			catch
 			{
@@ -522,7 +522,8 @@ namespace Evralix
 				#region Memory
 
 				// Re/create memory?
-				if ((oddMemory == null) || (oddMemory.ImageSize != (rawWidth * RawHeightOdd * RawBpp)))
+				if ((oddMemory == null) || (oddMemory.ImageSize != (rawWidth * RawHeightOdd * RawBpp)) ||
+					((RawHeightEven != 0) && ((evenMemory == null) || (evenMemory.ImageSize != (rawWidth * RawHeightEven * RawBpp)))))
 				{
 					// Allocate correct size for image data
 					if (RawHeightEven != 0)
@@ -603,8 +604,11 @@ namespace Evralix
 						if (busSpeed == EvralixBusSpeeds.Full)
 						{
 							// USB buffer limited to 256k pages, so read buffers in page-sized pieces
-							ReadBuffer(DevicePipeId.Image, evenMemory.Pixels, MaxUSBBufferSize);
-							ReadBuffer(DevicePipeId.Image, evenMemory.Pixels + MaxUSBBufferSize, (uint)evenMemory.ImageSize - MaxUSBBufferSize);
+							if (RawHeightEven != 0)
+							{
+								ReadBuffer(DevicePipeId.Image, evenMemory.Pixels, MaxUSBBufferSize);
+								ReadBuffer(DevicePipeId.Image, evenMemory.Pixels + MaxUSBBufferSize, (uint)evenMemory.ImageSize - MaxUSBBufferSize);
+							}
 	
 							ReadBuffer(DevicePipeId.Image, oddMemory.Pixels, MaxUSBBufferSize);
 							ReadBuffer(DevicePipeId.Image, oddMemory.Pixels + MaxUSBBufferSize, (uint)oddMemory.ImageSize - MaxUSBBufferSize);
@@ -621,7 +625,7 @@ namespace Evralix
 							{
 								// USB buffer limited to 4M, so read buffers in chunk-sized pieces ...
 								for (int i = 0; ((i * (int) MaxUSB2BufferSize) < oddMemory.ImageSize); i++)
-									ReadBuffer(DevicePipeId.Image, oddMemory.Pixels, (uint)(oddMemory.ImageSize));
+									ReadBuffer(DevicePipeId.Image, oddMemory.Pixels + i * MaxUSB2BufferSize, (uint)Math.Min(MaxUSB2BufferSize, oddMemory.ImageSize - i * MaxUSB2BufferSize));
 							}
 						}
 					}

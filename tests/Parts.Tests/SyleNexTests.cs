@@ -227,6 +227,28 @@ namespace Parts.Tests
         }
 
         [Fact]
+        public void BuffersFollowTheGeometryOfEachImage()
+        {
+            // Full speed: a new even height resizes the even buffer, so the odd rows follow 544 x 250 pixels;
+            // with no even half the odd rows come first
+            var full = OpenSecond();
+            TakeImage(full, out _);
+            full.RawHeightEven = 250;
+            TakeImage(full, out short[] odd);
+            Assert.Equal(544 * 250 % 256, odd[0]);
+            full.RawHeightEven = 0;
+            TakeImage(full, out odd);
+            Assert.Equal(0, odd[0]);
+
+            // High speed: over 4 MB of odd rows alone (540 x 4000 test pattern pixels) are read in pieces, in order
+            camera.TestPatternMode = true;
+            camera.RawHeightEven = 0;
+            camera.RawHeightOdd = 4000;
+            TakeImage(camera, out odd);
+            Assert.Equal(new short[] { 0, 1 }, odd);
+        }
+
+        [Fact]
         public void TestPatternHasFixedGeometryAndFilledBuffers()
         {
             camera.TestPatternMode = true;
@@ -307,7 +329,7 @@ namespace Parts.Tests
             double rate = camera.GetAverageFramerate();
             Assert.InRange(rate, 1.0, 10.0);
             camera.ResetAverageFramerate();
-            Assert.Equal(double.NaN, camera.GetAverageFramerate());
+            Assert.Equal(0.0, camera.GetAverageFramerate());
         }
     }
 }
