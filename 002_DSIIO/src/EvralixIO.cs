@@ -263,7 +263,7 @@ namespace DSIIO
                 if (this.isUSB10)
                 {
                     evralix.ReadoutSpeed = EvralixReadoutSpeed.Normal;
-                    evralix.NormalModeReadoutDelay = (ushort)(ccdLength);
+                    evralix.NormalModeReadoutDelay = (ushort)normReadoutDelay;
                 }
                 else
                 {
@@ -321,9 +321,9 @@ namespace DSIIO
             }
             catch (Exception ex)
             {
-                // Errors are only written to the console. The method still returns true, with the
-                // buffer addresses left at 0.
+                // Errors are written to the console and the method returns false.
                 Console.WriteLine(ex.ToString());
+                return false;
             }
 
 

@@ -130,7 +130,7 @@ namespace Parts.Tests
             // Odd rows follow the 544 x 253 even ones: 511 + 10 + 160 * 64
             Assert.Equal(new[] { 521, 10761, 544, 23, 13 }, TakeImage(10, 100, 0));
             Assert.Equal(0u, device.Settings[64]);
-            Assert.Equal(20u, device.Settings[68]);
+            Assert.Equal(7u, device.Settings[68]);
             Assert.Equal(63u, device.Settings[50]);
             Assert.Equal(511u, device.Settings[52]);
         }
@@ -144,7 +144,7 @@ namespace Parts.Tests
             Console.SetOut(output);
             try
             {
-                Task<int[]> image = Task.Run(() => TakeImage(10000, 0, 1));
+                Task<bool> image = Task.Run(() => camera.TakeImage(10000, out _, out _, out _, out _, out _, false, 0, 1, false));
                 // GetImage clears an abort that comes before it starts, so abort until the image ends,
                 // for at most about 5 s of the 10 s exposure.
                 for (int i = 0; i < 50 && !image.Wait(100); i++)
@@ -152,6 +152,7 @@ namespace Parts.Tests
                     Assert.True(camera.Abort());
                 }
                 Assert.True(image.IsCompleted);
+                Assert.False(image.Result);
             }
             finally
             {
