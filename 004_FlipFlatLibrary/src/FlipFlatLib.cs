@@ -133,8 +133,8 @@ namespace FlipFlatLibrary
         }
 
         /// <summary>
-        /// Reading sends "J". Setting stores the value and then sends it through setBrightness,
-        /// which caps it at 255.
+        /// Reading sends "J". Setting stores the value and then sends it, raised to 0 if negative,
+        /// through setBrightness, which caps it at 255.
         /// </summary>
         public int Brightness
         {
@@ -146,7 +146,7 @@ namespace FlipFlatLibrary
             set
             {
                 brightness = value;
-                setBrightness(brightness.ToString());
+                setBrightness(Math.Max(brightness, 0).ToString());
             }
         }
 
@@ -156,15 +156,14 @@ namespace FlipFlatLibrary
             {
                 getResponse("V");
                 // Dots are inserted at positions 1 and 3, which needs at least three characters.
-                // The result is written back to fwVersion, but every read sends "V" again first,
-                // so a successful reply replaces it before the dots are added.
+                // fwVersion keeps the raw reply, so a read whose "V" query fails dots it afresh.
                 if (fwVersion != string.Empty && fwVersion != null)
                 {
                     char[] insersion = new char[1] { '.' };
                     StringBuilder strbld = new StringBuilder(fwVersion);
                     strbld.Insert(1, insersion, 0, 1);
                     strbld.Insert(3, insersion, 0, 1);
-                    fwVersion = strbld.ToString();
+                    return strbld.ToString();
                 }
                 return fwVersion;
             }
@@ -317,8 +316,7 @@ namespace FlipFlatLibrary
             {
                 brt = "0" + brt;
             }
-            // Convert.ToInt16 throws on text that is not a number and on values beyond its range.
-            if (Convert.ToInt16(brt) > 255)
+            if (Convert.ToInt32(brt) > 255)
             {
                 brt = "255";
             }
@@ -348,8 +346,12 @@ namespace FlipFlatLibrary
             rxdDataFlag = false;
 
             // The receive buffer is cleared here so the next reply starts at position 0, which the
-            // fixed-offset check in the receive handler needs.
-            strbuf.Remove(0, strbuf.Length);
+            // fixed-offset check in the receive handler needs. The receive thread appends to it
+            // under the same lock.
+            lock (strbuf)
+            {
+                strbuf.Remove(0, strbuf.Length);
+            }
 
             retFlag = parseRxdString(rxdString);
 
@@ -388,9 +390,14 @@ namespace FlipFlatLibrary
             char[] buf = line.ToCharArray();
             int bufLen = buf.Length;
 
-            // The timer is stopped and the old reply cleared before writing, so a late reply to an
-            // earlier command cannot satisfy this one.
+            // The timer is stopped and the old reply, with any late one buffered after the last
+            // wait, cleared before writing, so a late reply to an earlier command cannot satisfy
+            // this one.
             rxdDataTimer.Enabled = false;
+            lock (strbuf)
+            {
+                strbuf.Remove(0, strbuf.Length);
+            }
             rxdString = string.Empty;
             rxdDataFlag = false;
 
@@ -421,21 +428,24 @@ namespace FlipFlatLibrary
             try
             {
                 int byteCnt = serialPort1.BytesToRead;
-                if (byteCnt > 0)
+                lock (strbuf)
                 {
-                    for (int ii = 0; ii < byteCnt; ii++)
+                    if (byteCnt > 0)
                     {
-                        strbuf.Append(Convert.ToChar(serialPort1.ReadByte()));
-                    }
+                        for (int ii = 0; ii < byteCnt; ii++)
+                        {
+                            strbuf.Append(Convert.ToChar(serialPort1.ReadByte()));
+                        }
 
-                    // A reply counts only once its eighth character is a line feed; the first
-                    // seven characters become the reply and the rest of the buffer is dropped by
-                    // waitForRxdData. A shorter or misaligned reply leaves rxdDataFlag false until
-                    // the 50 ms timer ends the wait.
-                    if (strbuf.ToString().Length > 7 && strbuf.ToString()[7] == lf)
-                    {
-                        rxdString = strbuf.ToString().Substring(0, 7);
-                        rxdDataFlag = true;
+                        // A reply counts only once its eighth character is a line feed; the first
+                        // seven characters become the reply and the rest of the buffer is dropped by
+                        // waitForRxdData. A shorter or misaligned reply leaves rxdDataFlag false until
+                        // the 50 ms timer ends the wait.
+                        if (strbuf.ToString().Length > 7 && strbuf.ToString()[7] == lf)
+                        {
+                            rxdString = strbuf.ToString().Substring(0, 7);
+                            rxdDataFlag = true;
+                        }
                     }
                 }
             }
@@ -509,6 +519,10 @@ namespace FlipFlatLibrary
                             }
                             catch (Exception)
                             {
+                                // A port that cannot be closed ends the search as not found.
+                                comState = 0;
+                                FFFoundFlag = false;
+                                chkForDeviceFlag = false;
                                 throw new serialPortException("Failed to close 1" + nl + ex.ToString());
                             }
                             enumPort++;
@@ -572,6 +586,10 @@ namespace FlipFlatLibrary
                         }
                         catch (Exception ex)
                         {
+                            // A port that cannot be closed ends the search as not found.
+                            comState = 0;
+                            FFFoundFlag = false;
+                            chkForDeviceFlag = false;
                             throw new serialPortException("Failed to find Flip-Flat" + nl + ex.ToString());
                         }
                     }
@@ -593,7 +611,16 @@ namespace FlipFlatLibrary
             {
                 serialPort1.PortName = comName;
                 serialPort1.Open();
-                getResponse("P");
+                try
+                {
+                    getResponse("P");
+                }
+                catch
+                {
+                    // A ping that cannot be sent leaves the port closed, as a missing reply does.
+                    serialPort1.Close();
+                    throw;
+                }
             }
             catch (Exception ex)
             {
@@ -731,9 +758,13 @@ namespace FlipFlatLibrary
             return retFlag;
         }
 
+        /// <summary>
+        /// Raised on a pool thread, where an exception would end the process. A line error
+        /// ends the wait for the reply in flight as a failure instead.
+        /// </summary>
         private void serialPort1_ErrorReceived(object sender, SerialErrorReceivedEventArgs e)
         {
-            throw new serialPortException("Serial Port Error");
+            rxdDataTimerTimeoutFlag = true;
         }
 
         private void findPortTimer_Tick(object sender, EventArgs e)

@@ -162,8 +162,9 @@ namespace Parts.Tests
             Assert.False(flipFlat.Ping());
             Assert.False(flipFlat.TurnLightOn());
             device.Signal("CONT");
-            // The late replies arrive now; they must not answer, or hold up, the next command.
+            // The late replies arrive now; they must not answer, or hold up, the next commands.
             Thread.Sleep(500);
+            Assert.True(flipFlat.IsLightOn);
             Assert.True(flipFlat.Ping());
             flipFlat.Disconnect();
 
